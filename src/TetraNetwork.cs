@@ -8,6 +8,11 @@ public class TetraNetwork : MonoBehaviour
 
     public string baseDomain = "https://messenger.example/";
 
+    void Awake()
+    {
+        baseDomain = PlayerPrefs.GetString("baseDomain", baseDomain);
+    }
+
     public delegate void TriggerOnDoneEventHandler(string res);
     public event TriggerOnDoneEventHandler OnDone;
     public delegate void TriggerOnErrorEventHandler(string errMessage);
