@@ -31,7 +31,7 @@ while (!PlayerLoop.quit && !commands.IsCompleted)
         if (words[0] == "screen") Print(core.transform, "");
         else if (words[0] == "key" && words.Length > 1 && Enum.TryParse(words[1], out KeyCode key)) Input.keysDown.Add(key);
         else if (target == null || words.Length < 3) Console.WriteLine("commands: type OBJECT TEXT | click OBJECT METHOD | key KEYCODE | screen (OBJECT: an active object)");
-        else if (words[0] == "type") target.GetComponent<TMP_InputField>().text = words[2];
+        else if (words[0] == "type") target.GetComponent<TMP_InputField>()?.text = words[2];
         else if (words[0] == "click") target.SendMessage(words[2]);
     }
     PlayerLoop.Frame();
