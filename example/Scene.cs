@@ -10,7 +10,7 @@ public static class Scene
         var canvas = new GameObject("Canvas");
         canvas.SetActive(false);
         var core = canvas.AddComponent<Core>();
-        new GameObject("PanelChats").transform.parent = canvas.transform;
+        Add<RectTransform>("PanelChats", canvas);
 
         var chat = Add<PanelChat>("PanelChat", canvas);
         chat.core = core;
