@@ -64,14 +64,12 @@ public class PanelPassword : MonoBehaviour
         {
             messageText.text = "Incorect password!";
         }
-        gameObject.SetActive(false);
     }
 
     public void OnDataError(string res)
     {
         core.SetProgress(false);
         messageText.text = "Can not verify password!";
-        gameObject.SetActive(false);
     }
 
 

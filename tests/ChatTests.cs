@@ -105,21 +105,25 @@ public class ChatTests : IDisposable
         panel.passwordInputField.text = "wrong";
         panel.SetPassword();
         Assert.True(core.progress.activeSelf);
-        RunUntil(() => !panel.gameObject.activeSelf);
-        Assert.Equal("Incorect password!", panel.messageText.text);
+        RunUntil(() => panel.messageText.text == "Incorect password!");
+        Assert.True(panel.gameObject.activeSelf);
         Assert.False(core.progress.activeSelf);
 
-        chat.PasswordChat();
-        Assert.Equal("", panel.passwordInputField.text);
         panel.passwordInputField.text = "open sesame";
         panel.SetPassword();
         RunUntil(() => chat.password == "open sesame");
+        Assert.False(panel.gameObject.activeSelf);
         chat.getMessages();
         RunUntil(() => RealText(Messages()[0]).EndsWith(". ... network decoding"));
         RunUntil(() => RealText(Messages()[0]) == "See you there.");
         Assert.False(chat.passwordbutton.activeSelf);
 
         chat.PasswordChat();
+        Assert.Equal("", panel.passwordInputField.text);
+        server.Stop();
+        panel.SetPassword();
+        RunUntil(() => panel.messageText.text == "Can not verify password!");
+        Assert.True(panel.gameObject.activeSelf);
         panel.Cancel();
         Assert.Equal("open sesame", chat.password);
         Assert.False(panel.gameObject.activeSelf);
