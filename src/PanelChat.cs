@@ -137,7 +137,7 @@ public class PanelChat : MonoBehaviour
         tetraNetworkMessage.OnError += OnMessageError;
 
         tetraNetworkInitialized.OnDone += OnDoneInitialized;
-        tetraNetworkInitialized.OnError += OnDoneInitialized;
+        tetraNetworkInitialized.OnError += OnErrorInitialized;
     }
 
 
@@ -477,6 +477,7 @@ public class PanelChat : MonoBehaviour
 
     public void OnErrorInitialized(string val)
     {
+        OnDoneInitialized("0");
     }
 
     public void EnterKey()
