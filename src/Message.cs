@@ -76,7 +76,6 @@ public class Message : MonoBehaviour
         else
         {
             transform.Find("Background").GetComponent<Image>().enabled = true;
-            messageRealText.color = UnityEngine.Color.black;
         }
     }
 
