@@ -31,7 +31,7 @@ public class TetraNetwork : MonoBehaviour
 
     public IEnumerator GetUrlIE(string url)
     {
-        UnityWebRequest www = UnityWebRequest.Get(url);
+        using UnityWebRequest www = UnityWebRequest.Get(url);
         yield return www.SendWebRequest();
 
         if (www.isNetworkError || www.isHttpError)
@@ -56,7 +56,7 @@ public class TetraNetwork : MonoBehaviour
 
         formData.AddField("language", "en"); 
 
-        UnityWebRequest www = UnityWebRequest.Post(url, formData);
+        using UnityWebRequest www = UnityWebRequest.Post(url, formData);
         yield return www.SendWebRequest();
         if (www.isNetworkError || www.isHttpError)
         {

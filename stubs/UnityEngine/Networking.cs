@@ -23,7 +23,7 @@ namespace UnityEngine.Networking
         public string text = "";
     }
 
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         static readonly HttpClient client = new();
         HttpRequestMessage request;
@@ -37,6 +37,8 @@ namespace UnityEngine.Networking
             new() { request = new(HttpMethod.Post, uri) { Content = new FormUrlEncodedContent(formData.fields) } };
 
         public AsyncOperation SendWebRequest() => new() { task = Send() };
+
+        public void Dispose() => request.Dispose();
 
         async Task Send()
         {
