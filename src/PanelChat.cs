@@ -235,8 +235,8 @@ public class PanelChat : MonoBehaviour
             {
                 XmlNode e_quid = node.FirstChild;
                 XmlNode e_login = e_quid.NextSibling;
-                XmlNode e_date = e_login.NextSibling;
-                XmlNode e_status = e_date.NextSibling;
+                XmlNode e_text = e_login.NextSibling;
+                XmlNode e_status = e_text.NextSibling;
                 XmlNode e_order = e_status.NextSibling;
 
                 int.TryParse(e_status.InnerText, out status);
@@ -258,7 +258,7 @@ public class PanelChat : MonoBehaviour
 
                 if (messageIndex == -1)
                 {
-                    newMessage = new Msg { quid = quid, login = e_login.InnerText, txt = e_date.InnerText, status = status, order = order };
+                    newMessage = new Msg { quid = quid, login = e_login.InnerText, txt = e_text.InnerText, status = status, order = order };
 
                     newGO = Instantiate(messageGO);
                     newGO.name = quid;
@@ -282,7 +282,7 @@ public class PanelChat : MonoBehaviour
                 {
                     messages[messageIndex].quid = quid;
                     messages[messageIndex].login = e_login.InnerText;
-                    messages[messageIndex].txt = e_date.InnerText;
+                    messages[messageIndex].txt = e_text.InnerText;
                     messages[messageIndex].status = status;
                     messages[messageIndex].order = order;
                     quidText.gameObject.SetActive(status == 1 || status == -1);
