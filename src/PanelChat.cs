@@ -215,7 +215,7 @@ public class PanelChat : MonoBehaviour
             XmlDocument xml = new XmlDocument();
             xml.XmlResolver = null;
 
-            string quid = "";
+            string messageQuid = "";
 
             int order = 0;
             int status = 0;
@@ -242,26 +242,26 @@ public class PanelChat : MonoBehaviour
                 int.TryParse(e_status.InnerText, out status);
                 int.TryParse(e_order.InnerText, out order);
 
-                quid = e_quid.InnerText.Replace("en_", "");
+                messageQuid = e_quid.InnerText.Replace("en_", "");
 
-                messageIndex = getMessageIndex(quid);
+                messageIndex = getMessageIndex(messageQuid);
 
                 if(first && transform.GetSiblingIndex()!=0)
                 {
-                    if(PlayerPrefs.GetString(quidTmp) != quid)
+                    if(PlayerPrefs.GetString(quidTmp) != messageQuid)
                     {
                         sounds.PlayIncoming();
                     }                        
-                    PlayerPrefs.SetString(quidTmp, quid);
+                    PlayerPrefs.SetString(quidTmp, messageQuid);
                 }
                 first = false;
 
                 if (messageIndex == -1)
                 {
-                    newMessage = new Msg { quid = quid, login = e_login.InnerText, txt = e_text.InnerText, status = status, order = order };
+                    newMessage = new Msg { quid = messageQuid, login = e_login.InnerText, txt = e_text.InnerText, status = status, order = order };
 
                     newGO = Instantiate(messageGO);
-                    newGO.name = quid;
+                    newGO.name = messageQuid;
                     newGO.transform.parent = messageGO.transform.parent;
 
                     newGO.transform.localScale = new Vector3(1f, 1f, 1f);
@@ -280,7 +280,7 @@ public class PanelChat : MonoBehaviour
                 }
                 else
                 {
-                    messages[messageIndex].quid = quid;
+                    messages[messageIndex].quid = messageQuid;
                     messages[messageIndex].login = e_login.InnerText;
                     messages[messageIndex].txt = e_text.InnerText;
                     messages[messageIndex].status = status;
