@@ -370,13 +370,13 @@ public class PanelChat : MonoBehaviour
 
     public void PasswordChat()
     {
-        panelPassword.OnOK += Delete;
+        panelPassword.OnOK += OnPasswordOK;
         panelPassword.gameObject.SetActive(true);
     }
 
-    public void Delete(string res)
+    public void OnPasswordOK(string res)
     {
-        panelPassword.OnOK -= Delete;
+        panelPassword.OnOK -= OnPasswordOK;
         if (res != "CANCEL") {
             password = res;
         }
