@@ -392,27 +392,23 @@ public class PanelChat : MonoBehaviour
             Vector3[] vContent = new Vector3[4];
             content.GetComponent<RectTransform>().GetWorldCorners(vContent);
             var maxY = Mathf.Max(vContent[0].y, vContent[1].y, vContent[2].y, vContent[3].y);
-            var minY = Mathf.Min(vContent[0].y, vContent[1].y, vContent[2].y, vContent[3].y);
 
             float maxYResult = 10000000f;
-            string maxYChild ="";
 
 
             foreach (RectTransform child in content.transform)
             {
                 if (child.gameObject.activeSelf)
                 {
-                    child.GetComponent<RectTransform>().GetWorldCorners(v);
+                    child.GetWorldCorners(v);
                     var maxYnow = Mathf.Max(v[0].y, v[1].y, v[2].y, v[3].y);
-                    var minYnow = Mathf.Min(v[0].y, v[1].y, v[2].y, v[3].y);
 
                     if (maxYnow > 0 && maxYnow < maxY)
                     {
                         if (maxYnow < maxYResult)
                         {
                             maxYResult = maxYnow;
-                            maxYChild = child.name;
-                            visibleMessageQuid = maxYChild;
+                            visibleMessageQuid = child.name;
                         }
                     }
                 }

@@ -68,7 +68,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public static float Max(params float[] values) => values.Max();
-        public static float Min(params float[] values) => values.Min();
     }
 
     public record struct Vector3(float x, float y, float z)
