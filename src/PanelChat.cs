@@ -225,13 +225,11 @@ public class PanelChat : MonoBehaviour
 
             int siblingIndex = 0;
             bool first = true;
-            string pattern = @"<span(.*?)</span>";
 
-            xmlBody = Regex.Replace(xmlBody, pattern, string.Empty, RegexOptions.Compiled);
+            xmlBody = Regex.Replace(xmlBody, @"<span(.*?)</span>", string.Empty, RegexOptions.Compiled);
 
             xml.LoadXml("<messages>" + xmlBody + "</messages>");
-            string xmlIndexOfflineClientXPath = "//messages/message";
-            foreach (XmlNode node in xml.SelectNodes(xmlIndexOfflineClientXPath))
+            foreach (XmlNode node in xml.SelectNodes("//messages/message"))
             {
                 XmlNode e_quid = node.FirstChild;
                 XmlNode e_login = e_quid.NextSibling;
