@@ -82,25 +82,25 @@ public class Message : MonoBehaviour
 
     string getEncodingMask()
     {
-        string md = "";
+        string encodingMask = "";
         string specials = ",./?:'\\~][{}=-`!/*-+\"|@#$%^&*()";
         for (int i = 0; i < message.Length; i++)
         {
             if(specials.IndexOf(message.Substring(i, 1))> -1)
             {
-                md += message.Substring(i, 1);
+                encodingMask += message.Substring(i, 1);
             } else
             {
-                md += message.Substring(i, 1) == " " ? " " : UnityEngine.Random.Range(0f, 1f) < 0.5f ? "0" : "1";
+                encodingMask += message.Substring(i, 1) == " " ? " " : UnityEngine.Random.Range(0f, 1f) < 0.5f ? "0" : "1";
             }
         }
         if(isNetworkEncoding)
         {
-            md += " ... network encoding";
+            encodingMask += " ... network encoding";
         } else
         {
-            md += " ... network decoding";
+            encodingMask += " ... network decoding";
         }
-        return md;
+        return encodingMask;
     }
 }
