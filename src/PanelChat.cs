@@ -77,7 +77,7 @@ public class PanelChat : MonoBehaviour
                 }
                  
                 headlineText.gameObject.SetActive(false);
-                passwordbutton.gameObject.SetActive(false);
+                passwordbutton.SetActive(false);
                 quidText.gameObject.SetActive(false); 
 
 

@@ -51,7 +51,6 @@ namespace UnityEngine
         internal bool destroyed;
         public bool activeSelf { get; private set; } = true;
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeInHierarchy => !destroyed && activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public GameObject(string name = "New Game Object")
